@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
-using ASCOM.Exceptions;
 using System.Globalization;
 using System.Diagnostics;
 using System.Threading;
@@ -131,7 +130,7 @@ namespace ASCOM.PWI4
         {
             // Always throws. The driver supports no custom actions, matching the empty
             // SupportedActions list.
-            return _callLogger.LogCall((object)actionName, (object)actionParameters, delegate {
+            return _callLogger.LogCall<string>((object)actionName, (object)actionParameters, delegate {
                 throw new ActionNotImplementedException("Action " + actionName + " is not implemented by this driver");         
             });
         }
@@ -148,7 +147,7 @@ namespace ASCOM.PWI4
 
         public bool CommandBool(string command, bool raw)
         {
-            return _callLogger.LogCall((object)command, (object)raw, delegate {
+            return _callLogger.LogCall<bool>((object)command, (object)raw, delegate {
                 CheckConnected("CommandBool");
                 throw new MethodNotImplementedException("CommandBool");
             });
@@ -156,7 +155,7 @@ namespace ASCOM.PWI4
 
         public string CommandString(string command, bool raw)
         {
-            return _callLogger.LogCall((object)command, (object)raw, delegate {
+            return _callLogger.LogCall<string>((object)command, (object)raw, delegate {
                 CheckConnected("CommandString");
                 throw new MethodNotImplementedException("CommandString");
             });
@@ -351,7 +350,7 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(
+                return _callLogger.LogCall<bool>(
                     delegate
                     {
                         throw new PropertyNotImplementedException("AtHome", false);
@@ -363,7 +362,7 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(
+                return _callLogger.LogCall<bool>(
                     delegate
                     {
                         throw new PropertyNotImplementedException("AtPark", false);

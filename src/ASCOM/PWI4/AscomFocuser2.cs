@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
-using ASCOM.Exceptions;
 
 using PWLib;
 using PWLib.Config;

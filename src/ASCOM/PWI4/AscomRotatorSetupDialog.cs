@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using ASCOM.Utilities;
 using ASCOM.DeviceInterface;
-using PWLib.Windows;
 
 namespace ASCOM.PWI4
 {

@@ -271,4 +271,60 @@ namespace ASCOM.PWI4
         public double TimesliceSeconds = 0;
         public bool EnableLimiting = false;
     }
+
+    enum RateLimitState
+    {
+        NotLimited,
+        BeginLimiting,
+        Limiting
+    }
+
+    /// <summary>
+    /// The rate limit of one category of calls. A timeslice starts at the first call after the
+    /// last one ended; within it, MaxEventsPerTimeslice calls are logged, the next begins
+    /// limiting, and the rest are dropped and counted.
+    /// </summary>
+    class RateLimitInfo
+    {
+        public bool EnableLimiting = false;
+        public double TimesliceSeconds = 0;
+        public int MaxEventsPerTimeslice = -1;
+
+        /// <summary>
+        /// Where the count of dropped messages goes in the log file, or -1 where there is none.
+        /// </summary>
+        public long FilePosition = -1;
+
+        public int NumDroppedEvents = 0;
+
+        private int _numEvents = 0;
+        private System.Diagnostics.Stopwatch _timeslice = null;
+
+        public RateLimitState GetState()
+        {
+            if (!EnableLimiting)
+            {
+                return RateLimitState.NotLimited;
+            }
+
+            if (_timeslice == null || _timeslice.Elapsed.TotalSeconds >= TimesliceSeconds)
+            {
+                _timeslice = System.Diagnostics.Stopwatch.StartNew();
+                _numEvents = 0;
+                NumDroppedEvents = 0;
+            }
+
+            _numEvents++;
+            if (_numEvents <= MaxEventsPerTimeslice)
+            {
+                return RateLimitState.NotLimited;
+            }
+            if (_numEvents == MaxEventsPerTimeslice + 1)
+            {
+                return RateLimitState.BeginLimiting;
+            }
+            NumDroppedEvents++;
+            return RateLimitState.Limiting;
+        }
+    }
 }

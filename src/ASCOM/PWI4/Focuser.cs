@@ -166,7 +166,7 @@ namespace ASCOM.PWI4
         /// <returns>A string response. The meaning of returned strings is set by the driver author.</returns>
         public string Action(string actionName, string actionParameters)
         {
-            return _callLogger.LogCall(actionName, actionParameters, () =>
+            return _callLogger.LogCall<string>(actionName, actionParameters, () =>
            {
                throw new ActionNotImplementedException("Action " + actionName + " is not implemented by this driver");
            });
@@ -200,7 +200,7 @@ namespace ASCOM.PWI4
         /// <returns>Returns the interpreted boolean response received from the device.</returns>
         public bool CommandBool(string command, bool raw)
         {
-            return _callLogger.LogCall(command, raw, () =>
+            return _callLogger.LogCall<bool>(command, raw, () =>
             {
                 CheckConnected("CommandBool");
                 throw new MethodNotImplementedException("CommandBool");
@@ -218,7 +218,7 @@ namespace ASCOM.PWI4
         /// <returns>Returns the string response received from the device.</returns>
         public string CommandString(string command, bool raw)
         {
-            return _callLogger.LogCall(command, raw, () =>
+            return _callLogger.LogCall<string>(command, raw, () =>
             {
                 CheckConnected("CommandString");
                 throw new MethodNotImplementedException("CommandString");
@@ -582,7 +582,7 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<double>(() =>
                 {
                     CheckConnected("StepSize");
                     // Reports 1 micron per step, so the step positions reported here are also in
@@ -637,7 +637,7 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<double>(() =>
                 {
                     throw new PropertyNotImplementedException("Temperature", false);
                 });

@@ -1,5 +1,6 @@
 using ASCOM.Utilities;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PWLib;
 using System;
 using System.IO;
@@ -23,7 +24,79 @@ namespace ASCOM.PWI4
         /// <summary>
         /// HTTP REST API endpoint for PWI4.
         /// </summary>
-        public string ServerUrlBase { get; set; }
+        public string ServerUrlBase { get; set; } = "http://localhost:8220/";
+
+        /// <summary>
+        /// Raised with the URL before each Request, and with the response text after it.
+        /// </summary>
+        public event Action<string> MakingRequest;
+        public event Action<string> ReceivedResponse;
+
+        /// <summary>
+        /// Returns the focuser status from the focuser/status JSON message.
+        /// </summary>
+        public AscomFocuserStatus GetFocuserStatus()
+        {
+            JObject status = GetJsonStatus("focuser/status");
+            return new AscomFocuserStatus
+            {
+                IsPwi4ConnectedToFocuser = (bool)status["is_connected"],
+                IsEnabled = (bool)status["is_enabled"],
+                Position = (double)status["position"],
+                IsMoving = (bool)status["is_moving"],
+            };
+        }
+
+        /// <summary>
+        /// Returns the dome status from the dome/status JSON message.
+        /// </summary>
+        public AscomDomeStatus GetDomeStatus()
+        {
+            JObject status = GetJsonStatus("dome/status");
+            return new AscomDomeStatus
+            {
+                IsPwi4ConnectedToDome = (bool)status["is_connected"],
+                IsShutterEnabled = (bool)status["is_shutter_enabled"],
+                IsRotationEnabled = (bool)status["is_rotation_enabled"],
+                IsFollowingMount = (bool)status["is_following_mount"],
+                IsShutterClosed = (bool)status["is_shutter_closed"],
+                IsShutterOpen = (bool)status["is_shutter_open"],
+                IsShutterMoving = (bool)status["is_shutter_moving"],
+                IsRotationMoving = (bool)status["is_rotation_moving"],
+                ShutterPosition = (double)status["shutter_position"],
+                RotationAzimuth = (double)status["rotation_azimuth"],
+            };
+        }
+
+        /// <summary>
+        /// Returns both mount axes from the mount/status JSON message.
+        /// </summary>
+        public Pwi4Status GetStatus()
+        {
+            JObject status = GetJsonStatus("mount/status");
+            Pwi4Status result = new Pwi4Status();
+            for (int axis = 0; axis < result.Mount.Axis.Length; axis++)
+            {
+                JToken axisStatus = status["axis" + axis];
+                result.Mount.Axis[axis] = new Pwi4MountAxisStatus
+                {
+                    IsEnabled = (bool)axisStatus["is_enabled"],
+                    PositionDegs = (double)axisStatus["position_degs"],
+                };
+            }
+            return result;
+        }
+
+        private JObject GetJsonStatus(string path)
+        {
+            string statusJson;
+            using (var webClient = new SmartExpiringWebClient())
+            {
+                statusJson = webClient.DownloadString(ServerUrlBase + path);
+            }
+            _log.Trace("Status: {0}", statusJson);
+            return JObject.Parse(statusJson);
+        }
 
         /// <summary>
         /// Returns the ASCOM rotator status from the contents of the JSON status message.
@@ -125,7 +198,9 @@ namespace ASCOM.PWI4
 
                 try
                 {
+                    MakingRequest?.Invoke(uri);
                     string response = callLogger.LogCall<string>(path, () => webClient.DownloadString(uri));
+                    ReceivedResponse?.Invoke(response);
                     return response;
                 }
                 catch (Exception)

@@ -57,11 +57,11 @@ namespace ASCOM.PWI4
                 {
                     if (PercentOpen > 80)
                     {
-                        return 1;
+                        return 0;
                     }
                     else if (PercentOpen == 0)
                     {
-                        return 0;
+                        return 1;
                     }
                     else
                     {
@@ -262,7 +262,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            PercentOpen = (int)((float)reader.Value);
+                            PercentOpen = (int)((double)reader.Value);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_absent")
@@ -335,7 +335,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            ColorIndex = (float)reader.Value;
+                            ColorIndex = (float)((double)reader.Value);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_moving")

@@ -591,6 +591,13 @@ namespace ASCOM.PWI4
     }
 
     /// <summary>
+    /// Status reported by PWI4's mount/status message.
+    /// </summary>
+    class Pwi4Status {
+        public Pwi4MountStatus Mount = new Pwi4MountStatus();
+    }
+
+    /// <summary>
     /// Status of the mount as reported by PWI4.
     /// </summary>
     class Pwi4MountStatus {

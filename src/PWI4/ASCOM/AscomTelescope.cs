@@ -3,7 +3,6 @@ using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
 using PWI4.ASCOM;
 using PWLib.Maths;
-using PWLib.SDK;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using ASCOM.PWI4;
 using PWLib;
 using System.Diagnostics;
 using System.Collections.Concurrent;
-using PWLib.Paths;
 using PWLib.Config;
 
 namespace PWI4.ASCOM
@@ -164,7 +162,7 @@ namespace PWI4.ASCOM
 
                 // The HTTP client is created after ReadConfig. Its event handlers log through
                 // _log, whose level ReadConfig has just set.
-                _pwi4Comm = new Pwi4Comm();
+                _pwi4Comm = new Pwi4Comm(_log);
                 _pwi4Comm.MakingRequest += (url) => _log.Trace("Request: " + url);
                 _pwi4Comm.ReceivedResponse += (response) => _log.Trace("Response: " + response);
 
@@ -792,7 +790,7 @@ namespace PWI4.ASCOM
 
         public string Action(string actionName, string actionParameters)
         {
-            return _callLogger.LogCall(actionName, actionParameters, () =>
+            return _callLogger.LogCall<string>(actionName, actionParameters, () =>
             {
                 throw new global::ASCOM.ActionNotImplementedException("Action");
             });
@@ -808,7 +806,7 @@ namespace PWI4.ASCOM
 
         public bool CommandBool(string command, bool raw)
         {
-            return _callLogger.LogCall(command, raw, () =>
+            return _callLogger.LogCall<bool>(command, raw, () =>
             {
                 throw new global::ASCOM.MethodNotImplementedException("CommandBool");
             });
@@ -1276,7 +1274,7 @@ namespace PWI4.ASCOM
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<short>(() =>
                 {
                     return 3;
                 });
@@ -1327,7 +1325,7 @@ namespace PWI4.ASCOM
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<double>(() =>
                 {
                     throw new global::ASCOM.PropertyNotImplementedException("ApertureArea", false);
                 });
@@ -1338,7 +1336,7 @@ namespace PWI4.ASCOM
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<double>(() =>
                 {
                     throw new global::ASCOM.PropertyNotImplementedException("ApertureDiameter", false);
                 });
@@ -1643,7 +1641,7 @@ namespace PWI4.ASCOM
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<double>(() =>
                 {
                     throw new global::ASCOM.PropertyNotImplementedException("FocalLength", false);
                 });
