@@ -41,7 +41,7 @@ namespace ASCOM.PWI4
             this.labelLogLevel.Name = "labelLogLevel";
             this.labelLogLevel.Size = new System.Drawing.Size(276, 17);
             this.labelLogLevel.TabIndex = 0;
-            this.labelLogLevel.Text = "Log level: Trace, Debug, Info, Warning, Error";
+            this.labelLogLevel.Text = "Log level, from Trace to Error";
             // 
             // tsLogLevel
             // 
@@ -55,7 +55,6 @@ namespace ASCOM.PWI4
             // 
             // cmdOK
             // 
-            this.cmdOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
             this.cmdOK.Location = new System.Drawing.Point(164, 84);
             this.cmdOK.Name = "cmdOK";
             this.cmdOK.Size = new System.Drawing.Size(59, 24);
@@ -66,7 +65,6 @@ namespace ASCOM.PWI4
             // 
             // cmdCancel
             // 
-            this.cmdCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
             this.cmdCancel.Location = new System.Drawing.Point(229, 84);
             this.cmdCancel.Name = "cmdCancel";
             this.cmdCancel.Size = new System.Drawing.Size(59, 24);
@@ -78,8 +76,7 @@ namespace ASCOM.PWI4
             // AscomRotatorSetupDialog
             // 
             this.AcceptButton = this.cmdOK;
-            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.CancelButton = this.cmdCancel;
             this.ClientSize = new System.Drawing.Size(300, 120);
             this.Controls.Add(this.labelLogLevel);
@@ -102,7 +99,7 @@ namespace ASCOM.PWI4
 
         private System.Windows.Forms.Label labelLogLevel;
         private System.Windows.Forms.TrackBar tsLogLevel;
-        private System.Windows.Forms.Button cmdOK;
-        private System.Windows.Forms.Button cmdCancel;
+        protected System.Windows.Forms.Button cmdOK;
+        protected System.Windows.Forms.Button cmdCancel;
     }
 }

@@ -79,6 +79,14 @@ namespace PWI4.ASCOM
             this.checkBoxResetOnSecondSlew.Size = new System.Drawing.Size(276, 20);
             this.checkBoxResetOnSecondSlew.Text = "Reset RA/Dec rates on the second slew";
             // 
+            // cmdOK
+            // 
+            this.cmdOK.Location = new System.Drawing.Point(164, 244);
+            // 
+            // cmdCancel
+            // 
+            this.cmdCancel.Location = new System.Drawing.Point(229, 244);
+            // 
             // AscomTelescopeSetupDialog
             // 
             this.ClientSize = new System.Drawing.Size(300, 276);
