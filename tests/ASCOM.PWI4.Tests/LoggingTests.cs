@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -54,6 +55,11 @@ namespace ASCOM.PWI4.Tests
 
             Assert.Equal(3, Regex.Matches(text, "Returning from").Count);
             Assert.Matches("LogFlood\\(\\) \\[Rate limited; dropped next 3 log messages\\] *\\r?\\n", text);
+            var info = new RateLimitInfo { EnableLimiting = true, MaxEventsPerTimeslice = 2, TimesliceSeconds = 60 };
+            Assert.Equal(
+                new[] { RateLimitState.NotLimited, RateLimitState.NotLimited, RateLimitState.BeginLimiting, RateLimitState.Limiting, RateLimitState.Limiting },
+                Enumerable.Range(0, 5).Select(i => info.GetState()));
+            Assert.Equal(2, info.NumDroppedEvents);
         }
 
         [Fact]
