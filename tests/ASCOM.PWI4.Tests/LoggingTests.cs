@@ -58,7 +58,7 @@ namespace ASCOM.PWI4.Tests
             var info = new RateLimitInfo { EnableLimiting = true, MaxEventsPerTimeslice = 2, TimesliceSeconds = 60 };
             Assert.Equal(
                 new[] { RateLimitState.NotLimited, RateLimitState.NotLimited, RateLimitState.BeginLimiting, RateLimitState.Limiting, RateLimitState.Limiting },
-                Enumerable.Range(0, 5).Select(i => info.GetState()));
+                Enumerable.Range(0, 5).Select(i => info.GetState()).ToArray());
             Assert.Equal(2, info.NumDroppedEvents);
         }
 
