@@ -19,7 +19,7 @@ namespace ASCOM.PWI4.Tests
     /// </summary>
     public class StandIn : IDisposable
     {
-        public readonly Pwi4Server Server = new Pwi4Server { MoveSeconds = 0.3 };
+        public readonly Pwi4Server Server = new Pwi4Server { MoveSeconds = 1 };
 
         public StandIn()
         {
