@@ -9,13 +9,14 @@ namespace ASCOM.PWI4.Tests
     public class DomeTests : IDisposable
     {
         private readonly StandIn _standIn = new StandIn();
+        private readonly KeptSettings _settings = new KeptSettings("AscomDome.cfg");
         private readonly AscomDome _dome = new AscomDome();
 
         public void Dispose()
         {
             _dome.Dispose();
             _standIn.Dispose();
-            File.Delete(Support.SettingsFile("AscomDome.cfg"));
+            _settings.Dispose();
         }
 
         [Fact]

@@ -8,13 +8,14 @@ namespace ASCOM.PWI4.Tests
     public class FocuserTests : IDisposable
     {
         private readonly StandIn _standIn = new StandIn();
+        private readonly KeptSettings _settings = new KeptSettings("AscomFocuser.cfg");
         private readonly Focuser _focuser = new Focuser();
 
         public void Dispose()
         {
             _focuser.Dispose();
             _standIn.Dispose();
-            File.Delete(Support.SettingsFile("AscomFocuser.cfg"));
+            _settings.Dispose();
         }
 
         [Fact]

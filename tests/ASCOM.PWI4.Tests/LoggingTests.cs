@@ -12,16 +12,12 @@ namespace ASCOM.PWI4.Tests
         [Fact]
         public void AtDebugEachDriverCallIsLogged()
         {
-            Support.WriteSettings("AscomFocuser.cfg", "LoggerLevel=Debug");
-            try
+            using (new KeptSettings("AscomFocuser.cfg"))
             {
+                Support.WriteSettings("AscomFocuser.cfg", "LoggerLevel=Debug");
                 var focuser = new Focuser();
                 Assert.Equal("PWI4 Focuser", focuser.Name);
                 focuser.Dispose();
-            }
-            finally
-            {
-                File.Delete(Support.SettingsFile("AscomFocuser.cfg"));
             }
 
             string log = Support.NewestLog("ASCOM Focuser Log");

@@ -8,13 +8,14 @@ namespace ASCOM.PWI4.Tests
     public class RotatorTests : IDisposable
     {
         private readonly StandIn _standIn = new StandIn();
+        private readonly KeptSettings _settings = new KeptSettings("AscomRotator.cfg");
         private readonly Rotator _rotator = new Rotator();
 
         public void Dispose()
         {
             _rotator.Dispose();
             _standIn.Dispose();
-            File.Delete(Support.SettingsFile("AscomRotator.cfg"));
+            _settings.Dispose();
         }
 
         [Fact]

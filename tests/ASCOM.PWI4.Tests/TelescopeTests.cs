@@ -11,6 +11,7 @@ namespace ASCOM.PWI4.Tests
     public class TelescopeTests : IDisposable
     {
         private readonly StandIn _standIn = new StandIn();
+        private readonly KeptSettings _settings = new KeptSettings("AscomTelescope.cfg");
         private readonly AscomTelescope _telescope;
 
         public TelescopeTests()
@@ -25,7 +26,7 @@ namespace ASCOM.PWI4.Tests
             _telescope.Connected = false;
             _telescope.Dispose();
             _standIn.Dispose();
-            File.Delete(Support.SettingsFile("AscomTelescope.cfg"));
+            _settings.Dispose();
         }
 
         [Fact]

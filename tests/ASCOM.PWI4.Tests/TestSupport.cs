@@ -56,6 +56,33 @@ namespace ASCOM.PWI4.Tests
         }
     }
 
+    /// <summary>
+    /// Puts a settings file back as it was before the test, whatever the test wrote.
+    /// </summary>
+    sealed class KeptSettings : IDisposable
+    {
+        private readonly string _path;
+        private readonly string _original;
+
+        public KeptSettings(string filename)
+        {
+            _path = Support.SettingsFile(filename);
+            _original = File.Exists(_path) ? File.ReadAllText(_path) : null;
+        }
+
+        public void Dispose()
+        {
+            if (_original == null)
+            {
+                File.Delete(_path);
+            }
+            else
+            {
+                File.WriteAllText(_path, _original);
+            }
+        }
+    }
+
     static class Support
     {
         public static readonly string SettingsFolder = Path.Combine(
