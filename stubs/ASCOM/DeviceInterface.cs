@@ -16,7 +16,7 @@ namespace ASCOM.DeviceInterface
     public enum DriveRates { driveSidereal = 0, driveLunar = 1, driveSolar = 2, driveKing = 3 }
     public enum PierSide { pierEast = 0 }
     public enum AlignmentModes { algAltAz = 0, algPolar = 1, algGermanPolar = 2 }
-    public enum EquatorialCoordinateType { equTopocentric = 2 }
+    public enum EquatorialCoordinateType { equTopocentric }
     public enum ShutterState { shutterOpen = 0, shutterClosed = 1, shutterOpening = 2, shutterClosing = 3, shutterError = 4 }
     public enum CoverStatus { Closed = 1, Moving = 2, Open = 3, Unknown = 4, Error = 5 }
     public enum CalibratorStatus { NotPresent = 0 }
