@@ -53,6 +53,11 @@ namespace ASCOM.PWI4.Tests
             read.Invoke(client, new object[] { "{\"aux1_percent_open\": \"half\", \"aux1_color_index\": \"red\"}" });
             Assert.Equal(100, client.PercentOpen);
             Assert.Equal(1.5f, client.ColorIndex);
+
+            read.Invoke(client, new object[] { "{\"aux1_percent_open\": 50, \"aux1_position\": 2, \"aux1_color_index\": 2, \"aux1_is_absent\": -1, \"aux1_is_moving\": -1, "
+                + "\"aux1_is_closed\": -1, \"aux1_is_opened\": -1, \"aux1_is_connected\": -1}" });
+            Assert.Equal(new[] { 50, 2, 1, 1, 1, 1, 1 }, new[] { client.PercentOpen, client.Position, client.IsShutterAbsent, client.IsMoving, client.IsClosed, client.IsOpened, client.IsShutterConnected });
+            Assert.Equal(2f, client.ColorIndex);
         }
     }
 }

@@ -74,6 +74,12 @@ namespace ASCOM.PWI4.Tests
             Assert.False(_dome.Slewing);
             Assert.Equal(ShutterState.shutterError, _dome.ShutterStatus);
             Assert.Contains("\"is_shutter_enabled\":false", StandIn.Get("dome/status"));
+
+            _standIn.Server.MoveSeconds = 1;
+            _dome.OpenShutter();
+            Support.WaitUntil(() => StandIn.Get("dome/status").Contains("\"is_shutter_open\":true"));
+            _dome.AbortSlew();
+            Assert.Equal(ShutterState.shutterOpen, _dome.ShutterStatus);
         }
 
         [Fact]

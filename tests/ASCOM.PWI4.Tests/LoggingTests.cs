@@ -17,11 +17,13 @@ namespace ASCOM.PWI4.Tests
                 Support.WriteSettings("AscomFocuser.cfg", "LoggerLevel=Debug");
                 var focuser = new Focuser();
                 Assert.Equal("PWI4 Focuser", focuser.Name);
+                Assert.Throws<ActionNotImplementedException>(() => focuser.Action("Reset", null));
                 focuser.Dispose();
             }
 
             string log = Support.NewestLog("ASCOM Focuser Log");
             Assert.Contains("LT: Get Name", log);
+            Assert.Contains("LT: Action(\"Reset\", )", log);
             Assert.Contains("Returning 'PWI4 Focuser' from Get Name", log);
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,6 +34,29 @@ namespace ASCOM.PWI4.Tests
             _rotator.Halt();
 
             Assert.False(_rotator.IsMoving);
+        }
+
+        [Fact]
+        public void AStateObjectReportsItsSlewing()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:8229/");
+            listener.Start();
+            var answer = new System.Threading.Thread(() =>
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body = Encoding.UTF8.GetBytes("{\"is_connected\": true, \"rotator\": {\"mech_position_degs\": 1.0, \"field_angle_degs\": 1.0}, \"state\": {\"is_slewing\": true}}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            answer.Start();
+
+            AscomRotatorStatus status = new Pwi4Comm(new Logger("ASCOM Rotator Log")) { ServerUrlBase = "http://localhost:8229/" }.GetRotatorStatus();
+            answer.Join();
+            listener.Close();
+
+            Assert.True(status.IsSlewing);
+            Assert.True(status.IsPwi4ConnectedToRotator);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace ASCOM.PWI4
 
         /// <summary>
         /// Set only by OpenShutter or CloseShutter and cleared by ShutterStatus once the target
-        /// state is seen. Null means no shutter move is in progress.
+        /// state is seen, or by AbortSlew. Null means no shutter move is in progress.
         /// </summary>
         private ShutterState? movingState = null;
 
@@ -612,9 +612,11 @@ namespace ASCOM.PWI4
 				delegate
 				{
 					CheckConnected("AbortSlew()");
-                    // Only the shutter is stopped and disabled. Dome rotation keeps moving.
+                    // Only the shutter is stopped and disabled, and its pending move is dropped so
+                    // ShutterStatus reads PWI4's flags again. Dome rotation keeps moving.
                     _pwi4Comm.Request("/dome/shutter/stop");
                     _pwi4Comm.Request("/dome/shutter/disable");
+                    movingState = null;
                 });
         }
 

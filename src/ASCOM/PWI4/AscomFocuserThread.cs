@@ -96,6 +96,9 @@ namespace ASCOM.PWI4
 
 						// Leave it around in the _pendingServerRequest for diagnostics
 
+						// A signal left by earlier polls is cleared, so the submitter waits for
+						// the poll below.
+						_updateReceived.Reset();
 						_serverRequestProcessed.Set();
 					}
 

@@ -222,7 +222,7 @@ namespace ASCOM.PWI4
                     }
                     else
                     {
-                        argValFormatted[i] = argValues[i].ToString();
+                        argValFormatted[i] = argValues[i]?.ToString();
                     }
                 }
 

@@ -131,10 +131,13 @@ namespace ASCOM.PWI4
             // The position must come from an earlier Debug return value. Text longer than the
             // placeholder spaces overwrites the start of the following line. AutoFlush pushes the
             // text to the stream before the seek back to the end, so later lines are appended, not
-            // overwritten.
-            _fileStream.Seek(filePosition, SeekOrigin.Begin);
-            _fileWriter.Write(text);
-            _fileStream.Seek(0, SeekOrigin.End);
+            // overwritten. The lock keeps WriteLine from writing between the two seeks.
+            lock (_locker)
+            {
+                _fileStream.Seek(filePosition, SeekOrigin.Begin);
+                _fileWriter.Write(text);
+                _fileStream.Seek(0, SeekOrigin.End);
+            }
         }
 
         /// <summary>

@@ -116,9 +116,9 @@ namespace ASCOM.PWI4
 
             AscomRotatorStatus result = new AscomRotatorStatus();
             JsonTextReader reader = new JsonTextReader(new StringReader(rotatorStatusJson));
-            // The flags follow key names, not nesting depth. Any StartObject sets isInTopLevel and
-            // any EndObject clears all three. A key is read only under the first flag that is set,
-            // checked in the order rotator, top level, state.
+            // The flags follow key names, not nesting depth. A StartObject sets isInTopLevel unless
+            // it opens the state object, and any EndObject clears all three. A key is read only
+            // under the first flag that is set, checked in the order rotator, top level, state.
             bool isInTopLevel = false;
             bool isInRotator = false;
             bool isInMoveState = false;
@@ -173,8 +173,8 @@ namespace ASCOM.PWI4
                         }
                         break;
                     case JsonToken.StartObject:
-                        // Top level.
-                        isInTopLevel = true;
+                        // Top level, or a nested state object whose is_slewing is read below.
+                        isInTopLevel = !isInMoveState;
                         break;
                 }
             }
@@ -194,7 +194,8 @@ namespace ASCOM.PWI4
 
             using (var webClient = new SmartExpiringWebClient())
             {
-                string uri = ServerUrlBase + path;
+                // The base ends in '/', so the path's leading '/' is dropped.
+                string uri = ServerUrlBase + path.TrimStart('/');
 
                 try
                 {

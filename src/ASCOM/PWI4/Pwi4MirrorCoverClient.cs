@@ -25,6 +25,7 @@ namespace ASCOM.PWI4
         public void Connect()
         {
             IsShutterConnected = 0;
+            _lastPwi4MountStatus = "";
             ReadMountStatus();
         }
 
@@ -186,8 +187,8 @@ namespace ASCOM.PWI4
                         }
                         break;
                     case JsonToken.StartObject:
-                        // Top level.
-                        isInTopLevel = true;
+                        // Top level, or a nested state object whose is_slewing is read below.
+                        isInTopLevel = !isInMoveState;
                         break;
                 }
             }
@@ -246,7 +247,7 @@ namespace ASCOM.PWI4
                                 break;
                             }
 
-                            if (reader.TokenType == JsonToken.Float && reader.Value.ToString() != "NaN")
+                            if (reader.TokenType == JsonToken.Integer || reader.Value.ToString() != "NaN")
                             {
                                 break;
                             }
@@ -262,7 +263,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            PercentOpen = (int)((double)reader.Value);
+                            PercentOpen = (int)Convert.ToDouble(reader.Value);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_absent")
@@ -298,7 +299,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsShutterAbsent = (int)((bool)reader.Value == true ? 1 : 0);
+                            IsShutterAbsent = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
                         }
                     }
                     else if ((String)reader.Value == "aux1_shutter_state")
@@ -319,7 +320,7 @@ namespace ASCOM.PWI4
                                 break;
                             }
 
-                            if (reader.TokenType == JsonToken.Float && reader.Value.ToString() != "NaN")
+                            if (reader.TokenType == JsonToken.Integer || reader.Value.ToString() != "NaN")
                             {
                                 break;
                             }
@@ -335,7 +336,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            ColorIndex = (float)((double)reader.Value);
+                            ColorIndex = (float)Convert.ToDouble(reader.Value);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_moving")
@@ -371,7 +372,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsMoving = (int)((bool)reader.Value == true ? 1 : 0);
+                            IsMoving = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_closed")
@@ -407,7 +408,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsClosed = (int)((bool)reader.Value == true ? 1 : 0);
+                            IsClosed = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_opened")
@@ -443,7 +444,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsOpened = (int)((bool)reader.Value == true ? 1 : 0);
+                            IsOpened = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_connected")
@@ -479,7 +480,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsShutterConnected = (int)((bool)reader.Value == true ? 1 : 0);
+                            IsShutterConnected = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
                         }
                     }
                 }

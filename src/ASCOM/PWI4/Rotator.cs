@@ -45,7 +45,7 @@ namespace ASCOM.PWI4
 
         /// <summary>
         /// The constructor copies this into the comm object once. Request paths are appended to it
-        /// as they stand.
+        /// without their leading slash.
         /// </summary>
         protected virtual string ServerUrlBase
         {
