@@ -88,6 +88,10 @@ namespace ASCOM.PWI4.Tests
 
             _telescope.Tracking = false;
             Support.WaitUntil(() => !_telescope.Tracking);
+
+            _telescope.Tracking = true;
+            _telescope.SlewToCoordinatesAsync(3, 10);
+            Support.WaitUntil(() => _telescope.Tracking);
         }
 
         [Fact]
@@ -131,6 +135,20 @@ namespace ASCOM.PWI4.Tests
             Assert.Equal(30, _telescope.Altitude);
             _telescope.Unpark();
             Assert.False(_telescope.AtPark);
+        }
+
+        [Fact]
+        public void AnActionThatTimedOutDoesNotAnswerForTheNext()
+        {
+            _telescope.Connected = false;
+            Assert.Throws<Exception>(() => AscomTelescope.PerformActionOnThread((reader, writer) => { throw new Exception("stale"); }));
+            _telescope.Connected = true;
+
+            _telescope.SlewToAltAz(200, 30);
+            _telescope.SetPark();
+            _telescope.Park();
+
+            Assert.Equal(200, _telescope.Azimuth);
         }
 
         [Fact]

@@ -318,10 +318,14 @@ namespace PWI4.ASCOM
         {
             lock (_syncLock)
             {
-                // Queuing a new request clears every pending one. Only the latest request survives
-                // until the next timer tick.
+                // Queuing an action clears every pending request. Only requests made after it are
+                // sent with it on the next timer tick.
                 ResetPendingRequests();
 
+                // An earlier action that timed out may have run since; its signal and error are
+                // cleared, so this caller waits for its own action.
+                _nextActionExecuted.Reset();
+                _exceptionFromActionRunOnThread = null;
                 _nextActionToRunOnThread = action;
             }
 
@@ -344,13 +348,14 @@ namespace PWI4.ASCOM
 
         /// <summary>
         /// The slew is only queued. It is sent on the next timer tick, and the coordinates are held
-        /// in radians until then.
+        /// in radians until then. A waiting abort is dropped; a waiting tracking change or pulse
+        /// guide is still sent.
         /// </summary>
         internal static void RequestSlewToCoordinates(double raRads, double decRads)
         {
             lock (_syncLock)
             {
-                ResetPendingRequests();
+                _abortSlewRequested = false;
 
                 _slewToCoordinatesRequested = true;
                 _slewToCoordinatesRightAscensionRadians = raRads;
@@ -362,7 +367,7 @@ namespace PWI4.ASCOM
         {
             lock (_syncLock)
             {
-                ResetPendingRequests();
+                _slewToCoordinatesRequested = false;
 
                 _abortSlewRequested = true;
             }
@@ -372,8 +377,6 @@ namespace PWI4.ASCOM
         {
             lock (_syncLock)
             {
-                ResetPendingRequests();
-
                 _newTrackingStateRequested = true;
                 _newTrackingStateRequestedState = isTracking;
             }
@@ -383,8 +386,6 @@ namespace PWI4.ASCOM
         {
             lock (_syncLock)
             {
-                ResetPendingRequests();
-
                 _pulseGuideRequested = true;
                 _pulseGuideDirection = direction;
                 _pulseGuideDurationMsec = durationMsec;
@@ -835,6 +836,10 @@ namespace PWI4.ASCOM
         {
             _log?.Debug("Dispose()");
 
+            // A driver disposed while connected closes its socket and stops polling.
+            Connected = false;
+            TimerUpdate.Elapsed -= TimerUpdate_Elapsed;
+
             if (_log != null)
             {
                 _log.Info("Dispose(): Closing log");
@@ -994,8 +999,8 @@ namespace PWI4.ASCOM
             {
                 MustBeConnected();
 
-                // IsPulseGuiding reports true for 500 ms after this point, whatever duration was
-                // requested.
+                // IsPulseGuiding reports true for the requested duration after this point, and for
+                // at least 500 ms.
                 _timeSinceLastPulseGuide = Stopwatch.StartNew();
                 // The direction is sent as the GuideDirections enum's integer value. The duration
                 // is in milliseconds and is sent unchanged.
@@ -1700,7 +1705,7 @@ namespace PWI4.ASCOM
                     MustBeConnected();
 
                     // Based on when pulse guiding was last requested
-                    var result = _timeSinceLastPulseGuide.IsRunning && _timeSinceLastPulseGuide.ElapsedMilliseconds < 500 || this.Slewing;
+                    var result = _timeSinceLastPulseGuide.IsRunning && _timeSinceLastPulseGuide.ElapsedMilliseconds < Math.Max(500, _pulseGuideDurationMsec) || this.Slewing;
 
                     return result;
                 });
