@@ -309,10 +309,10 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(
+                return _callLogger.LogCall<short>(
                     delegate {
                         // set by the driver wizard
-                        return Convert.ToInt16("2");
+                        return 2;
                     });
             }
         }

@@ -173,7 +173,7 @@ namespace ASCOM.PWI4
             get 
             { 
                 LogMessage("InterfaceVersion Get", "1");
-                return Convert.ToInt16("1"); 
+                return 1; 
             }
         }
 

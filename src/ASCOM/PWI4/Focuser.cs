@@ -370,10 +370,10 @@ namespace ASCOM.PWI4
         {
             get
             {
-                return _callLogger.LogCall(() =>
+                return _callLogger.LogCall<short>(() =>
                 {
                     // Reports 2, matching IFocuserV2.
-                    return Convert.ToInt16("2");
+                    return 2;
                 });
             }
         }

@@ -296,7 +296,7 @@ namespace ASCOM.PWI4
                 return _callLogger.LogCall<short>(() =>
                 {
                     // 2 matches the IRotatorV2 interface this class implements.
-                    return Convert.ToInt16("2");
+                    return 2;
                 });
             }
         }
