@@ -562,12 +562,11 @@ namespace PWI4.ASCOM
                 {
                     _slewToCoordinatesRequested = false;
 
-                    // Despite the variable name, this value is in hours: radians converted back to
-                    // hours. For example, π/2 rad becomes 6 h.
-                    var raDegs = Angle.FromRads(_slewToCoordinatesRightAscensionRadians).Hours;
+                    // The RA goes back from radians to hours. For example, π/2 rad becomes 6 h.
+                    var raHours = Angle.FromRads(_slewToCoordinatesRightAscensionRadians).Hours;
                     var decDegs = Angle.FromRads(_slewToCoordinatesDeclinationRadians).Degs;
                     sw.WriteLine("gotoradecapp");
-                    sw.WriteLine(raDegs);
+                    sw.WriteLine(raHours);
                     sw.WriteLine(decDegs);
                     sw.Flush();
                     string gotoResponse = sr.ReadLine().Trim();
