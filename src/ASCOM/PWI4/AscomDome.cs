@@ -121,7 +121,7 @@ namespace ASCOM.PWI4
 			{
 				return _callLogger.LogCall (
                     delegate {
-                        return new ArrayList (){};
+                        return new ArrayList ();
                     });
 			}
         }
@@ -130,14 +130,14 @@ namespace ASCOM.PWI4
         {
             // Always throws. The driver supports no custom actions, matching the empty
             // SupportedActions list.
-            return _callLogger.LogCall<string>((object)actionName, (object)actionParameters, delegate {
+            return _callLogger.LogCall<string>(actionName, actionParameters, delegate {
                 throw new ActionNotImplementedException("Action " + actionName + " is not implemented by this driver");         
             });
         }
 
         public void CommandBlind(string command, bool raw)
         {
-            _callLogger.LogCall((object)command, (object)raw, delegate {
+            _callLogger.LogCall(command, raw, delegate {
                 // The connection check runs first, so a caller that is not connected gets
                 // NotConnectedException rather than MethodNotImplementedException.
                 CheckConnected("CommandBlind");
@@ -147,7 +147,7 @@ namespace ASCOM.PWI4
 
         public bool CommandBool(string command, bool raw)
         {
-            return _callLogger.LogCall<bool>((object)command, (object)raw, delegate {
+            return _callLogger.LogCall<bool>(command, raw, delegate {
                 CheckConnected("CommandBool");
                 throw new MethodNotImplementedException("CommandBool");
             });
@@ -155,7 +155,7 @@ namespace ASCOM.PWI4
 
         public string CommandString(string command, bool raw)
         {
-            return _callLogger.LogCall<string>((object)command, (object)raw, delegate {
+            return _callLogger.LogCall<string>(command, raw, delegate {
                 CheckConnected("CommandString");
                 throw new MethodNotImplementedException("CommandString");
             });
@@ -187,7 +187,7 @@ namespace ASCOM.PWI4
 			}
             set
             {
-                _callLogger.LogCall((object)value, delegate {
+                _callLogger.LogCall(value, delegate {
                     // Setting the current value again is a no-op, so no requests are sent to PWI4.
                     if (value == IsConnected)
                         return;
@@ -203,7 +203,7 @@ namespace ASCOM.PWI4
                             throw new DriverException(
                                 "Unable to connect to PWI. Check that the application is running and connected to the dome." + Environment.NewLine +
                                 "Additional details:" + Environment.NewLine +
-                                e.Message + " (" + e.GetType()?.ToString() + ")");
+                                e.Message + " (" + e.GetType() + ")");
                         }
 
                         // Each step below asks PWI4 for the change and then polls status every 100
@@ -582,7 +582,7 @@ namespace ASCOM.PWI4
             set
             {
                 _callLogger.LogCall(
-					(object) value,
+					value,
 					delegate
 					{
                         if (value)
@@ -730,7 +730,7 @@ namespace ASCOM.PWI4
         public void SlewToAltitude(double altitude)
         {
             _callLogger.LogCall(
-				(object) altitude,
+				altitude,
 				delegate
 				{
 					throw new MethodNotImplementedException("SlewToAltitude");
@@ -740,7 +740,7 @@ namespace ASCOM.PWI4
         public void SlewToAzimuth(double azimuth)
         {
             _callLogger.LogCall(
-				(object)azimuth,
+				azimuth,
 				delegate
 				{
 					throw new MethodNotImplementedException("SlewToAzimuth");
@@ -750,7 +750,7 @@ namespace ASCOM.PWI4
         public void SyncToAzimuth(double azimuth)
         {
             _callLogger.LogCall(
-				(object)azimuth,
+				azimuth,
 				delegate
 				{
 					throw new MethodNotImplementedException("SyncToAzimuth");

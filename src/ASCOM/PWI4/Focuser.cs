@@ -267,16 +267,15 @@ namespace ASCOM.PWI4
             {
                 _callLogger.LogCall(value, () =>
                 {
-                    bool target = value;
                     // Setting the current value again is a no-op, so PWI4 is not queried. From
                     // LostConnection, setting false also returns here and the state stays
                     // LostConnection.
-                    if (target == IsConnected)
+                    if (value == IsConnected)
                     {
                         return;
                     }
 
-                    if (target == true)
+                    if (value == true)
                     {
                         AscomFocuserStatus focuserStatus;
                         try

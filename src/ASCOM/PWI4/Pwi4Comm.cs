@@ -108,8 +108,7 @@ namespace ASCOM.PWI4
             {
                 // Throws on connection failure or after the 2 s timeout. Rotator turns this into a
                 // connect error or LostConnection.
-                var response = webClient.DownloadString(ServerUrlBase + "status");
-                rotatorStatusJson = response;
+                rotatorStatusJson = webClient.DownloadString(ServerUrlBase + "status");
             }
             // The full status body is logged only at Trace.
             _log.Trace("Status: {0}", rotatorStatusJson);

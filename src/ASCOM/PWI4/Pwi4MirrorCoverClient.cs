@@ -130,8 +130,7 @@ namespace ASCOM.PWI4
             String pwi4CurrentStatus;
             using (var webClient = new SmartExpiringWebClient()) // close it eventually
             {
-                var response = webClient.DownloadString(AppController.Instance.ServerUrlBase + "status");
-                pwi4CurrentStatus = response;
+                pwi4CurrentStatus = webClient.DownloadString(AppController.Instance.ServerUrlBase + "status");
             }
 
             JsonTextReader reader = new JsonTextReader(new StringReader(pwi4CurrentStatus));
@@ -200,8 +199,7 @@ namespace ASCOM.PWI4
             String pwi4CurrentMountStatus;
             using (var webClient = new SmartExpiringWebClient()) // close it eventually
             {
-                var response = webClient.DownloadString(AppController.Instance.ServerUrlBase + "mount/status");
-                pwi4CurrentMountStatus = response;
+                pwi4CurrentMountStatus = webClient.DownloadString(AppController.Instance.ServerUrlBase + "mount/status");
             }
 
             ReadMountStatusInternal(pwi4CurrentMountStatus);
@@ -299,7 +297,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsShutterAbsent = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
+                            IsShutterAbsent = Convert.ToBoolean(reader.Value) ? 1 : 0;
                         }
                     }
                     else if ((String)reader.Value == "aux1_shutter_state")
@@ -372,7 +370,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsMoving = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
+                            IsMoving = Convert.ToBoolean(reader.Value) ? 1 : 0;
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_closed")
@@ -408,7 +406,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsClosed = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
+                            IsClosed = Convert.ToBoolean(reader.Value) ? 1 : 0;
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_opened")
@@ -444,7 +442,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsOpened = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
+                            IsOpened = Convert.ToBoolean(reader.Value) ? 1 : 0;
                         }
                     }
                     else if ((String)reader.Value == "aux1_is_connected")
@@ -480,7 +478,7 @@ namespace ASCOM.PWI4
                         }
                         if (isValid)
                         {
-                            IsShutterConnected = (int)(Convert.ToBoolean(reader.Value) ? 1 : 0);
+                            IsShutterConnected = Convert.ToBoolean(reader.Value) ? 1 : 0;
                         }
                     }
                 }

@@ -206,15 +206,14 @@ namespace ASCOM.PWI4
             {
                 _callLogger.LogCall(value, () =>
                 {
-                    bool newValue = value;
                     // LostConnection also counts as not connected, so setting true after a lost
                     // connection checks PWI4 again. Setting true while already connected does
                     // nothing.
-                    if (newValue == IsConnected)
+                    if (value == IsConnected)
                     {
                         // Do nothing.
                     }
-                    else if (newValue == true)
+                    else if (value == true)
                     {
                         AscomRotatorStatus status;
                         try
@@ -227,7 +226,7 @@ namespace ASCOM.PWI4
                             // carries the cause, and the connection state stays as it was.
                             throw new DriverException("Unable to connect to PWI4. Check that the application is running and is connected to the rotator." + Environment.NewLine + 
                                 "Additional details:" + Environment.NewLine +
-                                e.Message + " (" + e.GetType()?.ToString() + ")");
+                                e.Message + " (" + e.GetType() + ")");
                         }
 
                         // Reaching the server is not enough. PWI4 must itself report that it is

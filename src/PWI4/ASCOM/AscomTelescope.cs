@@ -697,12 +697,12 @@ namespace PWI4.ASCOM
                     var value = GetValue(name);
                     try
                     {
-                        return StringUtil.ParseDoubleStrict(status[name]);
+                        return StringUtil.ParseDoubleStrict(value);
                     }
                     catch (Exception)
                     {
                         LogDetails();
-                        throw new Exception("Invalid number for " + name + ": " + status[name]);
+                        throw new Exception("Invalid number for " + name + ": " + value);
                     }
                 });
 
@@ -782,8 +782,7 @@ namespace PWI4.ASCOM
             {
                 return _callLogger.LogCall(() =>
                 {
-                    var actions = new ArrayList();
-                    return actions;
+                    return new ArrayList();
                 });
             }
         }
@@ -1597,12 +1596,11 @@ namespace PWI4.ASCOM
             {
                 _callLogger.LogCall(value, () =>
                 {
-                    double declinationRate = value;
                     // The rate is cached before it is sent, so slews can reapply it. It is in
                     // arcsec per second and is passed to the server unconverted.
                     _lastDeclinationRate = value;
 
-                    var declinationRateStr = StringUtil.FormatDoubleStrict(declinationRate);
+                    var declinationRateStr = StringUtil.FormatDoubleStrict(value);
                     _pwi4Comm.Request("/mount/offset?dec_set_rate_arcsec_per_sec=" + declinationRateStr);
                 });
             }
@@ -1704,9 +1702,7 @@ namespace PWI4.ASCOM
                     MustBeConnected();
 
                     // Based on when pulse guiding was last requested
-                    var result = _timeSinceLastPulseGuide.IsRunning && _timeSinceLastPulseGuide.ElapsedMilliseconds < Math.Max(500, _pulseGuideDurationMsec) || this.Slewing;
-
-                    return result;
+                    return _timeSinceLastPulseGuide.IsRunning && _timeSinceLastPulseGuide.ElapsedMilliseconds < Math.Max(500, _pulseGuideDurationMsec) || this.Slewing;
                 });
             }
         }
@@ -1748,11 +1744,10 @@ namespace PWI4.ASCOM
         {
             // Worked example: an input of 1.0 s per sidereal second gives 1.0 / 0.9972695677 ≈
             // 1.002738 s per SI second, which times 15 gives ≈ 15.041 arcsec per second.
-            var rightAscensionRate = _lastRightAscensionRate;
 
             // RightAscensionRate is in seconds per sidereal second. One sidereal second is 0.9972695677 SI seconds.
             // Compute the rate in terms of SI seconds, and convert to arcsec per SI second while we're at it.
-            var rateInSecondsPerSecond = rightAscensionRate / 0.9972695677;
+            var rateInSecondsPerSecond = _lastRightAscensionRate / 0.9972695677;
             // One second of right ascension is 15 arcsec.
             var rateInArcsecPerSecond = rateInSecondsPerSecond * 15;
 
@@ -1982,7 +1977,7 @@ namespace PWI4.ASCOM
                 return _callLogger.LogCall(() =>
                 {
                     MustBeConnected();
-                    return (currentTrackingState);
+                    return currentTrackingState;
                 });
             }
             set
