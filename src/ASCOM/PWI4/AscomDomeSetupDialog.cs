@@ -20,20 +20,20 @@ namespace ASCOM.PWI4
             get
             {
                 // Only three levels come back out. If no button is checked, the result is Trace.
-                var logger = LoggerLevel.Trace;
+                var level = LoggerLevel.Trace;
                 if (radioButtonError.Checked)
                 {
-                    logger = LoggerLevel.Error;
+                    level = LoggerLevel.Error;
                 }
                 else if (radioButtonInfo.Checked)
                 {
-                    logger = LoggerLevel.Info;
+                    level = LoggerLevel.Info;
                 }
                 else
                 {
-                    logger = LoggerLevel.Trace;
+                    level = LoggerLevel.Trace;
                 }
-                return logger;
+                return level;
             }
             set
             {
@@ -56,7 +56,7 @@ namespace ASCOM.PWI4
             }
         }
 
-        #region ASCOM itegration
+        #region ASCOM integration
 
         private void BrowseToAscom(object sender, EventArgs e)
         {

@@ -23,7 +23,7 @@ namespace ASCOM.PWI4
 
 		// SERVER URL
 		private string _serverUrlBase = "http://localhost:5555";
-		private int _severTimeoutMsec = 2000;
+		private int _serverTimeoutMsec = 2000;
 
 		// The last known status of the Focuser
 		private AscomFocuserStatus _latestStatus = new AscomFocuserStatus();
@@ -192,7 +192,7 @@ namespace ASCOM.PWI4
 		private string Request(string urlPath)
 		{
 			var requestUrl = _serverUrlBase + urlPath;
-			var reply = WebUtils.HttpGetString(requestUrl, _severTimeoutMsec);
+			var reply = WebUtils.HttpGetString(requestUrl, _serverTimeoutMsec);
 			return reply;
 		}
 	}

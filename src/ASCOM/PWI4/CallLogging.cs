@@ -69,15 +69,15 @@ namespace ASCOM.PWI4
             // The state is read once per call. Limiting writes the dropped-message count into the
             // recorded placeholder and skips the entry and return logs. BeginLimiting logs the
             // entry with the marker so its file position is kept.
-            RateLimitInfo rateLimiter = _rateLimiter.ForCategory(category);
-            var state = rateLimiter.GetState();
+            RateLimitInfo rateLimitInfo = _rateLimiter.ForCategory(category);
+            var state = rateLimitInfo.GetState();
             if (state == RateLimitState.Limiting)
             {
                 // Negative when the BeginLimiting entry was filtered out or could not be written
                 // to the file.
-                if (rateLimiter.FilePosition >= 0)
+                if (rateLimitInfo.FilePosition >= 0)
                 {
-                    _log.InsertText("[Rate limited; dropped next " + rateLimiter.NumDroppedEvents.ToString() + " log messages]", rateLimiter.FilePosition);
+                    _log.InsertText("[Rate limited; dropped next " + rateLimitInfo.NumDroppedEvents.ToString() + " log messages]", rateLimitInfo.FilePosition);
                 }
             }
 
@@ -89,7 +89,7 @@ namespace ASCOM.PWI4
                 }
                 else if (state == RateLimitState.BeginLimiting)
                 {
-                    rateLimiter.FilePosition = _log.Debug(logPrefix + " " + Constants.LoggerRecord_RecordPositionAfterWriting);
+                    rateLimitInfo.FilePosition = _log.Debug(logPrefix + " " + Constants.LoggerRecord_RecordPositionAfterWriting);
                 }
 
                 action.Invoke();
@@ -138,13 +138,13 @@ namespace ASCOM.PWI4
 
         private T LogCall<T>(string category, string logPrefix, Func<T> func)
         {
-            RateLimitInfo rateLimiter = _rateLimiter.ForCategory(category);
-            var state = rateLimiter.GetState();
+            RateLimitInfo rateLimitInfo = _rateLimiter.ForCategory(category);
+            var state = rateLimitInfo.GetState();
             if (state == RateLimitState.Limiting)
             {
-                if (rateLimiter.FilePosition >= 0)
+                if (rateLimitInfo.FilePosition >= 0)
                 {
-                    _log.InsertText("[Rate limited; dropped next " + rateLimiter.NumDroppedEvents.ToString() + " log messages]", rateLimiter.FilePosition);
+                    _log.InsertText("[Rate limited; dropped next " + rateLimitInfo.NumDroppedEvents.ToString() + " log messages]", rateLimitInfo.FilePosition);
                 }
             }
 
@@ -156,7 +156,7 @@ namespace ASCOM.PWI4
                 }
                 else if (state == RateLimitState.BeginLimiting)
                 {
-                    rateLimiter.FilePosition = _log.Debug(logPrefix + " " + Constants.LoggerRecord_RecordPositionAfterWriting);
+                    rateLimitInfo.FilePosition = _log.Debug(logPrefix + " " + Constants.LoggerRecord_RecordPositionAfterWriting);
                 }
 
                 T value = func.Invoke();
